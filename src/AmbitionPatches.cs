@@ -106,7 +106,7 @@ namespace SevenAmulets
             LoadEnergyDrink();
 
             // Only the local character is checked and boosted here.
-            Effects.Refresh(local, new Affliction_FasterBoi
+            Discipline.Effects.Refresh(local, new Affliction_FasterBoi
             {
                 totalTime = 1f,
                 moveSpeedMod = _move,

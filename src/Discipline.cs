@@ -122,7 +122,7 @@ internal static class Discipline
         if (c == null || c.data.dead || c.data.passedOut) return;
         int view = c.refs.view.ViewID;
 
-        if (IsAnchored(c)) { Net.ToAll(EventCode.DisciplineEnd, view); return; }
+        if (IsAnchored(c)) { Net.ToAll(Net.AnchorEnd, view); return; }
         if (c.data.petrifyAmount >= 100) return;
         if (!c.data.isClimbingAnything && !c.data.isGrounded) return;
 
@@ -139,12 +139,12 @@ internal static class Discipline
         // The anchorer allocates the grip's view ID once and sends it with the event, so every
         // client's copy of the handle gets the same ID.
         int handleView = PhotonNetwork.AllocateViewID(c.refs.view.OwnerActorNr);
-        Net.ToAll(EventCode.DisciplineStart, view, pos.x, pos.y, pos.z, normal.x, normal.y, normal.z, Plugin.DisciplineDuration.Value, handleView);
+        Net.ToAll(Net.AnchorStart, view, pos.x, pos.y, pos.z, normal.x, normal.y, normal.z, Plugin.DisciplineDuration.Value, handleView);
     }
 
     private static void OnEvent(byte code, object[] d, int sender)
     {
-        if (code == EventCode.DisciplineStart)
+        if (code == Net.AnchorStart)
         {
             int view = Net.I(d[0]);
             // Clears any previous anchor for this view first, so its ledge and handle are
@@ -163,7 +163,7 @@ internal static class Discipline
             Anchors[view] = a;
             Plugin.Debug($"Anchor start {view}");
         }
-        else if (code == EventCode.DisciplineEnd)
+        else if (code == Net.AnchorEnd)
         {
             Remove(Net.I(d[0]));
         }
@@ -340,12 +340,12 @@ internal static class Discipline
             if (letGo)
             {
                 _releaseSent = Time.time;
-                Net.ToAll(EventCode.DisciplineEnd, view);
+                Net.ToAll(Net.AnchorEnd, view);
                 Plugin.Debug("Discipline: let go early");
             }
             else if (Time.time > mine.Ends || c.data.dead)
             {
-                Net.ToAll(EventCode.DisciplineEnd, view);
+                Net.ToAll(Net.AnchorEnd, view);
             }
             else
             {

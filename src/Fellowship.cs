@@ -94,10 +94,10 @@ internal static class Fellowship
                 sent += Drain(c);
             }
             if (sent <= 0.001f) return;
-            Net.ToActor(sender, EventCode.FellowshipGrant, userView, sent);
+            Net.ToActor(sender, Net.FellowshipGive, userView, sent);
             Plugin.Debug($"Fellowship: gave {sent:0.00} stamina");
         }
-        else if (code == EventCode.FellowshipGrant)
+        else if (code == Net.FellowshipGive)
         {
             // Grants are ignored unless they match the current caster, so replies arriving after
             // End are dropped.
