@@ -29,9 +29,7 @@ namespace BepInEx
     public class BepInDependency : Attribute
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
-        public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency) { DependencyGUID = guid; Flags = flags; }
+        public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency) { }
     }
 
     /// <summary>A loaded plug-in.</summary>
@@ -113,15 +111,9 @@ namespace BepInEx.Configuration
     {
         readonly ConfigFile _file;
         T _value;
-        public string Section { get; }
-        public string Key { get; }
-        public string Description { get; }
-        internal ConfigEntry(ConfigFile file, string section, string key, T value, string description)
-        {
-            _file = file; Section = section; Key = key; _value = value; Description = description;
-        }
+        internal ConfigEntry(ConfigFile file, T value) { _file = file; _value = value; }
         public T Value { get => _value; set { _value = value; _file.Save(); } }
-        internal string Text => Convert.ToString(_value, CultureInfo.InvariantCulture) is string s && _value is bool ? s.ToLowerInvariant() : Convert.ToString(_value, CultureInfo.InvariantCulture);
+        internal string Text => _value is bool b ? (b ? "true" : "false") : Convert.ToString(_value, CultureInfo.InvariantCulture);
     }
 
     /// <summary>A plug-in's settings file: [Section] headers and "Key = value" lines.</summary>
@@ -130,7 +122,6 @@ namespace BepInEx.Configuration
         readonly string _path;
         readonly Dictionary<string, string> _read = new Dictionary<string, string>();
         readonly List<(string section, string key, string description, Func<string> text)> _entries = new List<(string, string, string, Func<string>)>();
-        public string ConfigFilePath => _path;
 
         public ConfigFile(string path)
         {
@@ -158,7 +149,7 @@ namespace BepInEx.Configuration
                 try { value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); }
                 catch (FormatException) { }
             }
-            var entry = new ConfigEntry<T>(this, section, key, value, description);
+            var entry = new ConfigEntry<T>(this, value);
             _entries.Add((section, key, description, () => entry.Text));
             Save();
             return entry;

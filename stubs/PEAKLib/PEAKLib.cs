@@ -9,9 +9,8 @@ namespace PEAKLib.Core
     public class ModDefinition
     {
         static readonly Dictionary<string, ModDefinition> Mods = new Dictionary<string, ModDefinition>();
-        public string Id { get; private set; }
         public static ModDefinition GetOrCreate(BepInPlugin plugin) =>
-            Mods.TryGetValue(plugin.GUID, out var m) ? m : Mods[plugin.GUID] = new ModDefinition { Id = plugin.GUID };
+            Mods.TryGetValue(plugin.GUID, out var m) ? m : Mods[plugin.GUID] = new ModDefinition();
     }
 }
 

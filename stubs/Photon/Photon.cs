@@ -25,8 +25,7 @@ namespace ExitGames.Client.Photon
     /// <summary>How an event is sent.</summary>
     public struct SendOptions
     {
-        public bool Reliability;
-        public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
+        public static readonly SendOptions SendReliable = new SendOptions();
     }
 }
 

@@ -272,7 +272,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static int frameCount { get; internal set; }
     }
 
     /// <summary>Prefabs and assets by path, registered by the game stand-in.</summary>
@@ -306,7 +305,6 @@ namespace UnityEngine
             Time.deltaTime = dt;
             Time.time += dt;
             Time.unscaledTime += dt;
-            Time.frameCount++;
             var live = GameObject.All.ToList().SelectMany(g => g.Components).OfType<MonoBehaviour>().Where(b => b._live).ToList();
             foreach (var b in live) if (b._live) Send(b, "Update");
             GUI.Drawn.Clear();

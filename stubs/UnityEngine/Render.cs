@@ -20,8 +20,6 @@ namespace UnityEngine
         public Bounds bounds;
 
         public Vector3[] vertices { get => _vertices.ToArray(); set => _vertices = value.ToList(); }
-        public Vector3[] normals => _normals.ToArray();
-        public Vector2[] uv => _uvs.ToArray();
         public void SetVertices(List<Vector3> v) => _vertices = v.ToList();
         public void SetNormals(List<Vector3> n) => _normals = n.ToList();
         public void SetUVs(int channel, List<Vector2> uvs) => _uvs = uvs.ToList();
@@ -88,12 +86,10 @@ namespace UnityEngine
         public bool HasProperty(string n) => shader != null && shader.Has(n);
         public Color GetColor(string n) => _colors.TryGetValue(n, out Color c) ? c : default;
         public void SetColor(string n, Color c) => _colors[n] = c;
-        public Texture GetTexture(string n) => _textures.TryGetValue(n, out Texture t) ? t : null;
         public void SetTexture(string n, Texture t) => _textures[n] = t;
         public void SetTextureScale(string n, Vector2 v) => _scales[n] = v;
         public void SetTextureOffset(string n, Vector2 v) => _offsets[n] = v;
         public void EnableKeyword(string k) => _keywords.Add(k);
-        public bool IsKeywordEnabled(string k) => _keywords.Contains(k);
     }
 
     public enum TextureFormat { RGBA32 = 4 }
@@ -165,9 +161,7 @@ namespace UnityEngine
         public bool useWorldSpace;
         public float startWidth, endWidth;
         public Color startColor, endColor;
-        public int positionCount => _points.Length;
         public void SetPositions(Vector3[] points) => _points = (Vector3[])points.Clone();
-        public Vector3 GetPosition(int i) => _points[i];
     }
 
     public enum LightType { Spot, Directional, Point }
