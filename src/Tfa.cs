@@ -16,6 +16,9 @@ internal static class Tfa
     /// <summary>TFA's plug-in type; null when TFA is not loaded.</summary>
     private static System.Type _type;
 
+    /// <summary>TFA's run-state fields, looked up once by Init; null when missing.</summary>
+    private static FieldInfo _runActive, _mapBuilt, _seed;
+
     internal static bool Installed => _type != null;
 
     /// <summary>Looks TFA up among the loaded plug-ins.</summary>
@@ -23,24 +26,26 @@ internal static class Tfa
     {
         _type = Chainloader.PluginInfos.TryGetValue(Guid, out var info) && info.Instance != null
             ? info.Instance.GetType() : null;
+        _runActive = Field("RunActive");
+        _mapBuilt = Field("MapBuilt");
+        _seed = Field("Seed");
     }
 
-    /// <summary>A static member of TFA's plug-in, or the type's default when TFA or the member is missing.</summary>
-    private static T Read<T>(string member)
-    {
-        var f = _type?.GetField(member, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
-        return f != null && f.GetValue(null) is T v ? v : default;
-    }
+    private static FieldInfo Field(string name) =>
+        _type?.GetField(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
+
+    /// <summary>A field's value, or the type's default when TFA or the field is missing.</summary>
+    private static T Read<T>(FieldInfo f) => f != null && f.GetValue(null) is T v ? v : default;
 
     /// <summary>Whether a TFA run is active.</summary>
-    internal static bool RunActive => Read<bool>("RunActive");
+    internal static bool RunActive => Read<bool>(_runActive);
 
     /// <summary>True in an active TFA run, or in any run when OnlyInFinalAscent is off.</summary>
     internal static bool ModActive => RunActive || !Plugin.OnlyInFinalAscent.Value;
 
     /// <summary>Whether TFA has built the run's map.</summary>
-    internal static bool BuildReady => Read<bool>("MapBuilt");
+    internal static bool BuildReady => Read<bool>(_mapBuilt);
 
     /// <summary>The run's seed.</summary>
-    internal static int Seed => Read<int>("Seed");
+    internal static int Seed => Read<int>(_seed);
 }

@@ -148,7 +148,7 @@ namespace UnityEngine
                     if (b._dead) continue;
                     bool active = g.activeInHierarchy;
                     if (active && !b._awake) { b._awake = true; Loop.Send(b, "Awake"); }
-                    bool live = active && b.enabled && !b._dead;
+                    bool live = active && b.enabled;
                     if (live == b._live) continue;
                     b._live = live;
                     Loop.Send(b, live ? "OnEnable" : "OnDisable");

@@ -85,8 +85,7 @@ namespace UnityEngine
                 bool miss = false;
                 for (int i = 0; i < 3 && !miss; i++)
                 {
-                    float oi = i == 0 ? o.x : i == 1 ? o.y : o.z, di = i == 0 ? d.x : i == 1 ? d.y : d.z;
-                    float lo = i == 0 ? b.min.x : i == 1 ? b.min.y : b.min.z, hi = i == 0 ? b.max.x : i == 1 ? b.max.y : b.max.z;
+                    float oi = o[i], di = d[i], lo = b.min[i], hi = b.max[i];
                     if (Math.Abs(di) < 1e-9f) { miss = oi < lo || oi > hi; continue; }
                     float t1 = (lo - oi) / di, t2 = (hi - oi) / di;
                     if (t1 > t2) (t1, t2) = (t2, t1);
@@ -95,7 +94,7 @@ namespace UnityEngine
                     miss = near > far;
                 }
                 if (miss || axis < 0 || near < 0 || near > maxDistance || near >= hit.distance) continue;
-                float s = -Math.Sign(axis == 0 ? d.x : axis == 1 ? d.y : d.z);
+                float s = -Math.Sign(d[axis]);
                 Vector3 n = axis == 0 ? new Vector3(s, 0, 0) : axis == 1 ? new Vector3(0, s, 0) : new Vector3(0, 0, s);
                 hit = new RaycastHit { point = origin + direction * near, normal = (t.rotation * n).normalized, distance = near, collider = c };
             }
