@@ -329,7 +329,8 @@ internal static class Discipline
 
         // Jump, right-click, or the key without the amulet lets the local anchorer go early; the
         // key with the amulet is handled by ToggleLocal above. Release is blocked during the
-        // anchor's first 0.5 seconds and within 0.5 seconds of the last release broadcast.
+        // anchor's first 0.5 seconds and within 0.5 seconds of the last release broadcast. A hold
+        // of the right-click that lets go does not count towards anchoring again.
         // Otherwise the owner ends the anchor on timeout or death, and while it lasts keeps
         // infinite stamina and is dragged back whenever more than 0.25 from the anchor point.
         if (Anchors.TryGetValue(view, out var mine))
@@ -340,6 +341,7 @@ internal static class Discipline
             if (letGo)
             {
                 _releaseSent = Time.time;
+                _hold = float.NegativeInfinity;
                 Net.ToAll(Net.AnchorEnd, view);
                 Plugin.Debug("Discipline: let go early");
             }

@@ -36,14 +36,15 @@ internal static class Fellowship
     internal static void Activate(Character user)
     {
         // A different active caster is ended first. Reactivating by the same user restarts the
-        // timer and discards any unpoured reservoir.
+        // timer and discards any unpoured reservoir, but keeps the extra stamina of the first
+        // activation, so End still removes what was poured.
         if (_user != null && _user != user) End();
 
         user.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Petrify, Plugin.FellowshipPetrify.Value / 100f, false, true, true, false, false);
 
+        if (_user != user) _extraAtStart = user.data.extraStamina;
         _user = user;
         _reservoir = 0f;
-        _extraAtStart = user.data.extraStamina;
         _endTime = Time.time + Plugin.FellowshipDuration.Value;
 
         Vector3 center = user.Center;

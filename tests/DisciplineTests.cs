@@ -82,7 +82,7 @@ public class DisciplineTests
 
     /// <summary>The key and a right-click held 0.8 s on a wall anchor only in a run and with no pitons;
     /// jump, right-click or the key without the amulet let go, never in the anchor's first 0.5 s
-    /// (and the jump then does not stop the climb); holding on does not toggle again.</summary>
+    /// (and the jump then does not stop the climb); holding on, or on after the right-click that let go, does not toggle again.</summary>
     [Fact]
     public void KeyAndHeldRightClickAnchorInARunAndLetGo()
     {
@@ -110,9 +110,13 @@ public class DisciplineTests
         World.Wait(0);
         Assert.True(Discipline.IsAnchored(scout) && scout.data.isClimbing);
         World.Wait(0.5f);
-        scout.input.useSecondaryWasPressed = true;
+        scout.input.useSecondaryWasPressed = scout.input.useSecondaryIsPressed = true;
         World.Wait(0);
         Assert.False(Discipline.IsAnchored(scout));
+        World.Wait(1);
+        Assert.False(Discipline.IsAnchored(scout));
+        scout.input.useSecondaryIsPressed = false;
+        World.Wait(0);
 
         scout.input.useSecondaryIsPressed = true;
         World.Wait(0.7f);
