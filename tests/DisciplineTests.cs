@@ -82,7 +82,8 @@ public class DisciplineTests
 
     /// <summary>The key and a right-click held 0.8 s on a wall anchor only in a run and with no pitons;
     /// jump, right-click or the key without the amulet let go, never in the anchor's first 0.5 s
-    /// (and the jump then does not stop the climb); holding on, or on after the right-click that let go, does not toggle again.</summary>
+    /// (and the jump then does not stop the climb); holding on, or holding the right-click that let
+    /// go, does not toggle again.</summary>
     [Fact]
     public void KeyAndHeldRightClickAnchorInARunAndLetGo()
     {
