@@ -59,7 +59,7 @@ internal static class Fellowship
         }
 
         if (PhotonNetwork.InRoom && !PhotonNetwork.OfflineMode)
-            Net.ToOthers(171, user.refs.view.ViewID, center.x, center.y, center.z, radius);
+            Net.ToOthers(Net.FellowshipRequest, user.refs.view.ViewID, center.x, center.y, center.z, radius);
         Plugin.Log.LogInfo($"Fellowship activated by {user.characterName}: {affected} local teammate(s) drained, reservoir {_reservoir:0.00}");
     }
 
@@ -82,7 +82,7 @@ internal static class Fellowship
     /// </summary>
     private static void OnEvent(byte code, object[] d, int sender)
     {
-        if (code == 171)
+        if (code == Net.FellowshipRequest)
         {
             int userView = Net.I(d[0]);
             Vector3 center = new(Net.F(d[1]), Net.F(d[2]), Net.F(d[3]));
