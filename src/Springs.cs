@@ -30,12 +30,12 @@ internal class Springs : MonoBehaviour
     /// <summary>
     /// Built spring per tier, indexed like the tiers; null means not built yet on this client.
     /// </summary>
-    readonly UnityEngine.GameObject[] _spawned = new UnityEngine.GameObject[3];
+    readonly GameObject[] _spawned = new GameObject[TierCount];
     /// <summary>
     /// Four floats per tier, so tier t uses indices t*4 to t*4+3 (tier 2 uses 8 to 11). NaN in the
     /// x slot means no spot has been chosen for that tier.
     /// </summary>
-    readonly float[] _mine = Enumerable.Repeat(float.NaN, 12).ToArray(); // x,y,z,yaw per spring
+    readonly float[] _mine = Enumerable.Repeat(float.NaN, TierCount * 4).ToArray(); // x,y,z,yaw per spring
     /// <summary>
     /// Seed the current placements belong to; int.MinValue after a scene load makes the next Update
     /// see a change and reset.
