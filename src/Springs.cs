@@ -223,8 +223,8 @@ internal class Springs : MonoBehaviour
         Vector3 c = statue.transform.GetChild(0).position;
         best = Vector3.zero;
         yaw = 0f;
-        float bestScore = float.MinValue, offshore = float.MinValue;
-        Vector3 farShore = Vector3.zero;
+        float bestScore = float.MinValue, looseScore = float.MinValue;
+        Vector3 looseBest = Vector3.zero;
         // Up to 160 random samples; each either misses, is rejected, or updates the strict best,
         // the loose fallback, or both.
         for (int i = 0; i < 160; i++)
@@ -240,21 +240,20 @@ internal class Springs : MonoBehaviour
             if (hit.normal.y < 0.75f || BadSurface(hit.collider)) continue;
             // Distance to the nearest active campfire; with no campfires it is 999, which the
             // score then caps at 120.
-            float firePenalty = fires.Count > 0 ? fires.Min(f => Vector3.Distance(f, hit.point)) : 999f;
+            float fireDistance = fires.Count > 0 ? fires.Min(f => Vector3.Distance(f, hit.point)) : 999f;
 
             // Score: fire distance capped at 120, plus 0.8 per metre of height relative to the
             // statue (clamped to −20..40), plus up to 25 random. For example, 50 m from a fire and
             // 10 m higher gives 50 + 8 + a random 0–25.
-            float seen = Mathf.Min(firePenalty, 120f) + Mathf.Clamp(hit.point.y - c.y, -20, 40) * 0.8f + (float)rng.NextDouble() * 25;
+            float score = Mathf.Min(fireDistance, 120f) + Mathf.Clamp(hit.point.y - c.y, -20, 40) * 0.8f + (float)rng.NextDouble() * 25;
             // Every hit that passed the slope and surface tests competes for the loose fallback,
             // whatever its fire distance.
-            if (seen > offshore) { offshore = seen; farShore = hit.point; }
+            if (score > looseScore) { looseScore = score; looseBest = hit.point; }
 
             // The strict spot also needs flatter ground (normal.y of 0.85 or more) and at least 25
             // m to the nearest fire.
-            if (hit.normal.y < 0.85f || firePenalty < 25) continue;
+            if (hit.normal.y < 0.85f || fireDistance < 25) continue;
             if (!Flat(hit.point, 3.5f, mask)) continue;
-            float score = seen;
             if (score > bestScore) { bestScore = score; best = hit.point; }
         }
         // Yaw is drawn after the loop, so it depends on how many samples hit ground and used the
@@ -263,7 +262,7 @@ internal class Springs : MonoBehaviour
         // bestScore rises above float.MinValue only when some sample passed every strict test.
         if (bestScore > float.MinValue) return true;
         // With no strict spot, the highest-scoring loose hit is used instead.
-        if (offshore > float.MinValue) { best = farShore; Plugin.Debug($"Spring near {statue.name}: no ideal spot, using a looser one"); return true; }
+        if (looseScore > float.MinValue) { best = looseBest; Plugin.Debug($"Spring near {statue.name}: no ideal spot, using a looser one"); return true; }
         Plugin.Debug($"Spring near {statue.name}: no ground found yet");
         return false;
     }
@@ -296,26 +295,26 @@ internal class Springs : MonoBehaviour
     /// multiplied into it.</summary>
     static Material GoldWater(Material original)
     {
-        // glod is a tinted clone from Looks.Tinted; a null result means there is no material to
+        // gold is a tinted clone from Looks.Tinted; a null result means there is no material to
         // change.
-        var glod = Looks.Tinted(original, Gold, "_SA_Pure");
-        if (glod == null) return null;
+        var gold = Looks.Tinted(original, Gold, "_SA_Pure");
+        if (gold == null) return null;
         foreach (string p in WaterColors)
         {
-            if (!glod.HasProperty(p)) continue;
-            var c = glod.GetColor(p);
+            if (!gold.HasProperty(p)) continue;
+            var c = gold.GetColor(p);
             // Only the brightest channel of the old colour is kept, clamped to 0.35–1.2. A colour
             // of (0.2, 0.4, 0.6) gives 0.6 and becomes gold (0.6, 0.468, 0.15).
             float luminance = Mathf.Clamp(Mathf.Max(c.r, c.g, c.b), 0.35f, 1.2f);
             var g = new Color(1f, 0.78f, 0.25f) * luminance; // the luminance keeps its layering, the hue becomes gold
             g.a = c.a;
-            glod.SetColor(p, g);
+            gold.SetColor(p, g);
         }
         // Foam goes pale gold but keeps its own alpha.
-        if (glod.HasProperty("_FoamTint")) glod.SetColor("_FoamTint", new Color(1f, 0.93f, 0.6f, glod.GetColor("_FoamTint").a));
+        if (gold.HasProperty("_FoamTint")) gold.SetColor("_FoamTint", new Color(1f, 0.93f, 0.6f, gold.GetColor("_FoamTint").a));
         // The emission keyword is switched on as well, so the gold emission colour is used.
-        if (glod.HasProperty("_EmissionColor")) { glod.EnableKeyword("_EMISSION"); glod.SetColor("_EmissionColor", new Color(0.55f, 0.38f, 0.08f)); }
-        return glod;
+        if (gold.HasProperty("_EmissionColor")) { gold.EnableKeyword("_EMISSION"); gold.SetColor("_EmissionColor", new Color(0.55f, 0.38f, 0.08f)); }
+        return gold;
     }
 
     /// <summary>
@@ -502,8 +501,8 @@ internal class Springs : MonoBehaviour
                     n.Contains("grass") || n.Contains("bush") || n.Contains("tree") || n.Contains("snow") && !n.Contains("rock")) continue;
                 // Bonus: +3 for "rock", and +2 for "cliff" or "stone". A "CliffRock" material
                 // under the spring scores 2 + 3 + 2 = 7.
-                float mark = (n.Contains("rock") ? 3 : 0) + (n.Contains("cliff") || n.Contains("stone") ? 2 : 0);
-                score[m] = (score.TryGetValue(m, out var s) ? s : 0) + w + mark;
+                float bonus = (n.Contains("rock") ? 3 : 0) + (n.Contains("cliff") || n.Contains("stone") ? 2 : 0);
+                score[m] = (score.TryGetValue(m, out var s) ? s : 0) + w + bonus;
             }
         }
         // The ground under the spring itself counts double.
@@ -599,8 +598,8 @@ internal class Springs : MonoBehaviour
         beam.SetPositions(new[] { beamBase, beamBase + Vector3.up * 400 });
         beam.startWidth = 2.2f; beam.endWidth = 0.8f;
         // Alpha goes from 0.85 at the base to 0 at the top, so the beam fades out.
-        var top = Gold; top.a = 0.85f; var fade = Gold; fade.a = 0;
-        beam.startColor = top; beam.endColor = fade;
+        var bright = Gold; bright.a = 0.85f; var fade = Gold; fade.a = 0;
+        beam.startColor = bright; beam.endColor = fade;
         // Without a steam material the line keeps its default material.
         if (_steam != null) beam.sharedMaterial = Looks.Tinted(_steam, Gold, "_SA_Beam");
         beam.shadowCastingMode = Rendering.ShadowCastingMode.Off;
