@@ -59,22 +59,22 @@ namespace SevenAmulets
             // Example: hunger 0.3 at a rate of 100 gives 30, which is then clamped to the
             // configured min and max. A nonzero minimum still charges petrify when nothing was
             // restored.
-            float pc = hunger * Plugin.HospitalityPetrifyPerHunger.Value;
-            pc = Mathf.Clamp(
-                pc,
+            float petrify = hunger * Plugin.HospitalityPetrifyPerHunger.Value;
+            petrify = Mathf.Clamp(
+                petrify,
                 Plugin.HospitalityMinPetrify.Value,
                 Plugin.HospitalityMaxPetrify.Value);
 
             // The clamped figure is in hundredths, so 30 becomes 0.3 for AddStatus.
             feeder.refs.afflictions.AddStatus(
                 CharacterAfflictions.STATUSTYPE.Petrify,
-                pc / 100f,
+                petrify / 100f,
                 snapToFull: false,
                 playEffects: true,
                 singleApplicationOnly: true);
 
             Plugin.Debug($"Hospitality: {fedCharacter.name} hunger -{hunger:0.00}, "
-                + $"{feeder.name} petrify +{pc:0}");
+                + $"{feeder.name} petrify +{petrify:0}");
         }
 
         private static float HungerToRestore(Character c)

@@ -299,7 +299,7 @@ internal static class Discipline
             var gone = new List<int>();
             foreach (var kv in Anchors)
                 if (Time.time > kv.Value.Ends + 1f) gone.Add(kv.Key);
-            foreach (int v2 in gone) Remove(v2);
+            foreach (int expired in gone) Remove(expired);
         }
 
         var c = Character.localCharacter;
