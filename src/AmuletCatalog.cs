@@ -92,7 +92,7 @@ namespace SevenAmulets
         /// Both getters refill the map first, so they reflect whichever vanilla prefabs loaded plus
         /// the custom entries that built.
         /// </summary>
-        internal static System.Collections.Generic.IEnumerable<int> AllIndices
+        internal static IEnumerable<int> AllIndices
         {
             get { EnsureVanilla(); return _byIndex.Keys; }
         }
@@ -168,7 +168,7 @@ namespace SevenAmulets
             go.name = "SA_Amulet_" + c.Key.Split('_')[0];
 
             // The custom action replaces the healing gem's. Copy its settings.
-            Peak.Action_HealingGem healing = go.GetComponent<Peak.Action_HealingGem>();
+            Action_HealingGem healing = go.GetComponent<Action_HealingGem>();
             // The component is added by type, so each Custom.Action must derive from ItemAction.
             // Otherwise the cast throws and the caller's catch logs it.
             ItemAction action = (ItemAction)go.AddComponent(c.Action);
@@ -207,7 +207,7 @@ namespace SevenAmulets
             item.UIData.hasAltIcon = false;
             item.UIData.hasColorBlindIcon = false;
 
-            Peak.AmuletBase amulet = go.GetComponent<Peak.AmuletBase>();
+            AmuletBase amulet = go.GetComponent<AmuletBase>();
             // ItemFor and CustomFor match on this index.
             amulet.amuletIndex = c.Index;
 

@@ -151,7 +151,7 @@ namespace SevenAmulets
             // Before the spawn tables exist this returns without doing anything. Populate_Postfix
             // calls it again once they are built.
             if (Item == null || LootData.AllSpawnWeightData == null) return;
-            System.Collections.Generic.Dictionary<ushort, int> luggage;
+            Dictionary<ushort, int> luggage;
             if (!LootData.AllSpawnWeightData.TryGetValue(SpawnPool.ShelfAndLuggage, out luggage)) return;
             // The state is written only when the wanted and current states differ. Repeated calls
             // change nothing, and leaving a run or turning the option off removes the entry again.

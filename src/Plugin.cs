@@ -136,7 +136,7 @@ public class Plugin : BaseUnityPlugin
     }
 
     /// <summary>Run a startup step so one failure can't leave the rest of the mod unloaded.</summary>
-    private static void Step(string what, System.Action a)
+    private static void Step(string what, Action a)
     {
         try { a(); }
         catch (Exception e) { Log.LogError($"Startup step '{what}' failed: {e}"); }
